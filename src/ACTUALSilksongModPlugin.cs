@@ -170,11 +170,11 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
             LogError("Plugin failed to load, couldn't load tool icon!");
             return;
         }
-        var array = new byte[imageStream.Length];
-        imageStream.Read(array, 0, array.Length);
+        var bytes = new byte[imageStream.Length];
+        imageStream.Read(bytes, 0, bytes.Length);
         // The 2x2 size is temporary: LoadImage replaces the texture's size with the PNG's own.
         var texture = new Texture2D(2, 2, TextureFormat.RG32, false);
-        texture.LoadImage(array);
+        texture.LoadImage(bytes);
         // The sprite is the full texture, with a centred pivot and 108 pixels per unit.
         icon = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f), 108);
         tool = NeedleforgePlugin.AddTool(
@@ -332,8 +332,8 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
                         ACTUALSilksongModPlugin.healthTaken = 0;
                         switch (ACTUALSilksongModPlugin.recoveryAnimation)
                         {
-                            case var (guy, _, _) when guy is not null:
-                                guy.Play("Health Empty");
+                            case var (animator, _, _) when animator is not null:
+                                animator.Play("Health Empty");
                                 ACTUALSilksongModPlugin.recoveryAnimation = null;
                                 break;
                         }
@@ -342,8 +342,8 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
                     var obj = __instance.Fsm.GetOwnerDefaultTarget(__instance.gameObject);
                     if (obj is not null)
                     {
-                        var sprite = obj.GetComponent<tk2dSpriteAnimator>();
-                        if (sprite   is not null)
+                        var animator = obj.GetComponent<tk2dSpriteAnimator>();
+                        if (animator is not null)
                         {
                             // Consuming the flag means only one mask per hit starts recovering;
                             // for example, with 2 damage the first break plays Recover1 and the
@@ -351,7 +351,7 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
                             if (ACTUALSilksongModPlugin.shouldRecover)
                             {
                                 ACTUALSilksongModPlugin.shouldRecover = false;
-                                ACTUALSilksongModPlugin.recoveryAnimation = (sprite, 0f, false);
+                                ACTUALSilksongModPlugin.recoveryAnimation = (animator, 0f, false);
                                 __instance.clipName.Value = "Hive Health Recover1";
                             }
                             else
@@ -381,22 +381,22 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
         {
             switch (ACTUALSilksongModPlugin.recoveryAnimation)
             {
-                case var (sprite, elapsed, alerted) when sprite is not null:
+                case var (animator, elapsed, alerted) when animator is not null:
                     // Timer example: at 5.02 s it switches to Recover2 and keeps 0.02 s; about
                     // 4.98 s later, Recover1 is no longer playing, so health is added.
                     elapsed += Time.deltaTime;
                     if (elapsed < 5f)
                     {
-                        ACTUALSilksongModPlugin.recoveryAnimation = (sprite, elapsed, alerted);
+                        ACTUALSilksongModPlugin.recoveryAnimation = (animator, elapsed, alerted);
                         break;
                     }
-                    else if (sprite.IsPlaying("Hive Health Recover1"))
+                    else if (animator.IsPlaying("Hive Health Recover1"))
                     {
                         // The flag set here makes the OnUpdate hook re-target its expected clip.
-                        sprite.Play("Hive Health Recover2");
+                        animator.Play("Hive Health Recover2");
                         elapsed -= 5f;
                         alerted = true;
-                        ACTUALSilksongModPlugin.recoveryAnimation = (sprite, elapsed, alerted);
+                        ACTUALSilksongModPlugin.recoveryAnimation = (animator, elapsed, alerted);
                     }
                     else
                     {
@@ -420,9 +420,9 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
                 // Only the action driving the recovering animator is changed, and only once per
                 // switch: its expected clip becomes Recover2, the clip the Update hook just
                 // started.
-                case (var sprite, var elapsed, true) when sprite is not null && __instance._sprite == sprite:
-                    ACTUALSilksongModPlugin.recoveryAnimation = (sprite, elapsed, false);
-                    __instance.expectedClip = sprite.GetClipByName("Hive Health Recover2");
+                case (var animator, var elapsed, true) when animator is not null && __instance._sprite == animator:
+                    ACTUALSilksongModPlugin.recoveryAnimation = (animator, elapsed, false);
+                    __instance.expectedClip = animator.GetClipByName("Hive Health Recover2");
                     break;
             }
         }
