@@ -289,7 +289,7 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
     }
 
     [HarmonyPatch(typeof(HeroController), nameof(HeroController.Awake))]
-    internal class WhenTakenDamage
+    internal class SubscribeDamageTaken
     {
         [HarmonyPostfix]
         static void HarmonyPostfix(HeroController __instance)
@@ -410,7 +410,7 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
     }
 
     [HarmonyPatch(typeof(Tk2dPlayAnimationWithEvents), nameof(Tk2dPlayAnimationWithEvents.OnUpdate))]
-    internal class ChangeClip
+    internal class ChangeExpectedClip
     {
         [HarmonyPrefix]
         static void HarmonyPrefix(Tk2dPlayAnimationWithEvents __instance)
