@@ -191,10 +191,8 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
         SceneManager.activeSceneChanged += OnActiveSceneChanged;
         // Events are registered on the plugin's own GameObject; OnDestroy unregisters the same
         // three handlers.
-        var toolEvent = EventRegister.GetRegisterGuaranteed(base.gameObject, "TOOL EQUIPS CHANGED");
-        toolEvent.ReceivedEvent += OnToolEquipsChanged;
-        var healEvent = EventRegister.GetRegisterGuaranteed(base.gameObject, "HERO HEALED");
-        healEvent.ReceivedEvent += OnOtherHeal;
+        EventRegister.GetRegisterGuaranteed(gameObject, "TOOL EQUIPS CHANGED").ReceivedEvent += OnToolEquipsChanged;
+        EventRegister.GetRegisterGuaranteed(gameObject, "HERO HEALED").ReceivedEvent += OnOtherHeal;
         
         LogInfo("Plugin loaded!");
     }
@@ -202,10 +200,8 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
     private void OnDestroy()
     {
         SceneManager.activeSceneChanged -= OnActiveSceneChanged;
-        var toolEvent = EventRegister.GetRegisterGuaranteed(base.gameObject, "TOOL EQUIPS CHANGED");
-        toolEvent.ReceivedEvent -= OnToolEquipsChanged;
-        var healEvent = EventRegister.GetRegisterGuaranteed(base.gameObject, "HERO HEALED");
-        healEvent.ReceivedEvent -= OnOtherHeal;
+        EventRegister.GetRegisterGuaranteed(gameObject, "TOOL EQUIPS CHANGED").ReceivedEvent -= OnToolEquipsChanged;
+        EventRegister.GetRegisterGuaranteed(gameObject, "HERO HEALED").ReceivedEvent -= OnOtherHeal;
             
         LogInfo("Plugin unloaded!");
     }
@@ -234,16 +230,11 @@ public class ACTUALSilksongModPlugin : BaseUnityPlugin
         if (!shinyPosition.HasValue)
             return;
         
-        var shiny = Shiny.Spawn("Hiveblood", icon, () =>
-        {
-            var item = tool!.Item;
-            item.Unlock();
-        });
+        var shiny = Shiny.Spawn("Hiveblood", icon, () => tool!.Item.Unlock());
         shiny.transform.position = shinyPosition.Value;
         shiny.SetActive(true);
-        var pickup = shiny.GetComponent<CollectableItemPickup>();
         // Lets the pickup show even if its own existence check would hide it.
-        pickup.ignoreCanExist = true;
+        shiny.GetComponent<CollectableItemPickup>().ignoreCanExist = true;
     }
     
     void OnToolEquipsChanged()
